@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+
+namespace GARSANO.LimmaNode.Utils
+{
+    /// <summary>
+    /// Extension helpers for writing and reading single tab-separated lines on text writers and
+    /// readers.
+    /// </summary>
+    public static class IOExtensions
+    {
+        private const string TabSeparator = "\t";
+
+        public static void WriteTabSeparatedLine(this TextWriter writer, IEnumerable<object> values)
+        {
+            var line = string.Join(TabSeparator, values);
+            writer.WriteLine(line);
+        }
+
+        public static string[] ReadTabSeparatedLine(this TextReader reader)
+        {
+            // Splits on the tab character only; empty fields between adjacent tabs are kept, so
+            // column positions stay stable.
+            return reader.ReadLine().Split(TabSeparator.First());
+        }
+    }
+}
