@@ -1,18 +1,14 @@
 using GARSANO.NormalisationPlus.Constants;
 using GARSANO.NormalisationPlus.Filters;
 using GARSANO.NormalisationPlus.Model;
-using GARSANO.NormalisationPlus.Util;
 using GARSANO.NormalisationPlus.Utils;
 using MathNet.Numerics.Statistics;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Thermo.Magellan.BL.Data.Constants;
-using Thermo.Magellan.BL.Data.Util;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.StudyManagement.DataObjects;
-using Thermo.Magellan.Utils;
 using Thermo.PD.EntityDataFramework;
 
 namespace GARSANO.NormalisationPlus.Processing
@@ -97,7 +93,9 @@ namespace GARSANO.NormalisationPlus.Processing
                 }
                 else if (!medians.TryGetValue(box.Position, out factor))
                 {
-                    factor = 1.0;
+                    // A box that the box filter leaves out keeps its values.
+                    map[box.Position] = 1.0;
+                    continue;
                 }
                 
                 // A zero factor is kept as zero, so every value in that box becomes zero rather

@@ -35,7 +35,7 @@ namespace GARSANO.NormalisationPlus.Processing
             this.entityFilter = entityFilter ?? ((e) => true);
         }
 
-        public void Process(ColumnContext<TEntity> normalisedContext, ColumnContext<TEntity> imputedContext)
+        public void Process(ColumnContext<TEntity> normalisedContext, ColumnContext<TEntity> imputedContext = null)
         {
             // Every other column is derived from this one; when no ratio resolves against the
             // normalised column, nothing at all is written.
