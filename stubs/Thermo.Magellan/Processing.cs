@@ -16,14 +16,14 @@ using Thermo.Magellan.StudyManagement.DataObjects;
 
 namespace Thermo.Magellan.BL.Data
 {
+    /// <summary>
+    /// The data types that a finished node hands on are not kept by this stand-in.
+    /// </summary>
     public class ResultsArguments : EventArgs
     {
         public ResultsArguments(IEnumerable<string> dataTypes)
         {
-            this.DataTypes = dataTypes.ToArray();
         }
-
-        public string[] DataTypes { get; }
     }
 }
 
@@ -129,15 +129,14 @@ namespace Thermo.Magellan.Processing.Workflows
         }
     }
 
+    // The arguments that the node attributes take and no caller reads are not kept.
     [AttributeUsage(AttributeTargets.Class)]
     public class ProcessingNodeAttribute : Attribute
     {
         public ProcessingNodeAttribute(string guid)
         {
-            this.Guid = guid;
         }
 
-        public string Guid { get; }
         public string DisplayName { get; set; }
         public string Description { get; set; }
         public string Category { get; set; }
@@ -151,10 +150,7 @@ namespace Thermo.Magellan.Processing.Workflows
     {
         public RequiredAnalysisExtensionAttribute(Type extensionType)
         {
-            this.ExtensionType = extensionType;
         }
-
-        public Type ExtensionType { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -175,12 +171,8 @@ namespace Thermo.Magellan.Processing.Workflows
     {
         public ConnectionPointDataContractAttribute(string connectionPoint, string dataType)
         {
-            this.ConnectionPoint = connectionPoint;
-            this.DataType = dataType;
         }
 
-        public string ConnectionPoint { get; }
-        public string DataType { get; }
         public string[] DataTypeAttributes { get; set; }
     }
 }
