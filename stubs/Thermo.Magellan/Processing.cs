@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Reflection;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing.Interfaces;
@@ -121,7 +120,7 @@ namespace Thermo.Magellan.Processing.Workflows
         protected void SendAndLogMessage(string message, bool flag = false) => Log("INFO", message);
         protected void SendAndLogTemporaryMessage(string message, bool flag = false) => Log("INFO", message);
         protected void SendAndLogWarningMessage(string message, bool flag = false) => Log("WARNING", message);
-        protected void SendAndLogErrorMessage(string message, bool flag = false) => Log("ERROR", message);
+        protected void SendAndLogErrorMessage(string message) => Log("ERROR", message);
 
         private static void Log(string level, string message)
         {
