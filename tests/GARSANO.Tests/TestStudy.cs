@@ -79,14 +79,9 @@ namespace GARSANO.Tests
         /// </summary>
         public static double? Value<T>(this StudyReport study, string id, string column) where T : class
         {
-            return (double?)study.Read<T>(id, column);
-        }
-
-        public static object Read<T>(this StudyReport study, string id, string column) where T : class
-        {
             var columns = study.GetColumns<T>().ToArray();
             var entity = study.Report.CreateEntityItemReader().ReadAll<T>().Single(e => (string)columns[0].Read(e) == id);
-            return columns.Single(c => c.Name == column).Read(entity);
+            return (double?)columns.Single(c => c.Name == column).Read(entity);
         }
 
         private static void Write(string folder, string file, string header, string rows)
