@@ -23,7 +23,7 @@ namespace ConsensusWorkflow
     public class StudyReport
     {
         public EntityDataService Report { get; } = new EntityDataService();
-        public ProcessingServices Services { get; private set; }
+        private ProcessingServices services;
 
         /// <summary>
         /// Reads samples.tsv (Sample, Condition), ratios.tsv (Numerator, Denominator), proteins.tsv
@@ -52,7 +52,7 @@ namespace ConsensusWorkflow
             extension.QuanRatios.AddRange(ReadTable(Path.Combine(folder, "ratios.tsv")).Skip(1)
                 .Select(row => new QuanRatio { Numerator = GetGroup(row[0]), Denominator = GetGroup(row[1]) }));
             var analysis = new AnalysisDefinition { StudyDefinition = new StudyDefinition { Samples = samples }, AnalysisDefinitionExtensions = { extension } };
-            study.Services = new ProcessingServices { CurrentWorkflow = new CurrentWorkflow(new Workflow { AnalysisDefinition = analysis }) };
+            study.services = new ProcessingServices { CurrentWorkflow = new CurrentWorkflow(new Workflow { AnalysisDefinition = analysis }) };
 
             var proteinFile = Path.Combine(folder, "proteins.tsv");
             var proteins = study.AddTable(proteinFile, "Proteins", 4, (row, i) => new TargetProtein { UniqueSequenceID = i + 1, Accession = row[0] });
@@ -146,7 +146,7 @@ namespace ConsensusWorkflow
             writer.WriteLine(string.Join("\t", columns.Select(c => c.Name)));
             foreach (var entity in this.Report.CreateEntityItemReader().ReadAll<T>())
             {
-                writer.WriteLine(string.Join("\t", columns.Select(c => c.Read(entity) is double value ? value.ToString("G6", CultureInfo.InvariantCulture) : c.Read(entity))));
+                writer.WriteLine(string.Join("\t", columns.Select(c => c.Read(entity)).Select(v => v is double value ? value.ToString("G6", CultureInfo.InvariantCulture) : v)));
             }
             writer.WriteLine();
         }
@@ -155,7 +155,7 @@ namespace ConsensusWorkflow
         {
             var scratch = Path.Combine(Path.GetTempPath(), "ConsensusWorkflow", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(scratch);
-            return new T { EntityDataService = this.Report, ProcessingServices = this.Services, ProcessingNodeID = id, NodeScratchDirectory = scratch };
+            return new T { EntityDataService = this.Report, ProcessingServices = this.services, ProcessingNodeID = id, NodeScratchDirectory = scratch };
         }
 
         /// <summary>
