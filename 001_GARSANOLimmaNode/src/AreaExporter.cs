@@ -1,5 +1,6 @@
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Thermo.Magellan.EntityDataFramework;
 using GARSANO.LimmaNode.Utils;
@@ -64,9 +65,9 @@ namespace GARSANO.LimmaNode
 
         static IEnumerable<string> GetValues(DataDistributionMap<double> map, DataDistributionValue value)
         {
-            // ToString uses the current culture, so the decimal separator in the file depends on
-            // the machine's settings.
-            return map.Boxes.Select(b => map.GetValue(value, b.Position).ToString());
+            // Written with the invariant culture, so the decimal separator is always a dot, as R
+            // expects.
+            return map.Boxes.Select(b => map.GetValue(value, b.Position)?.ToString(CultureInfo.InvariantCulture));
         }
     }
 }

@@ -138,20 +138,29 @@ namespace GARSANO.LimmaNode
             var areaProperty =
                 EntityDataService.GetProperties<TargetProtein>().FirstOrDefault(p => CompatibilityHelper.HasGuid(p.PropertyDescription, areaGuid));
 
-            DataDistributionMapValuesAccessorFactory
+            // A workflow without these abundances (e.g. no imputation step) skips this pass.
+            if (!DataDistributionMapValuesAccessorFactory
                 .TryCreate<TargetProtein, double>(
                     EntityDataService,
                     areaProperty,
-                    out var areaDataDistributionMapValuesAccessor);
+                    out var areaDataDistributionMapValuesAccessor))
+            {
+                SendAndLogWarningMessage($"Skipping '{pValueDescription.DisplayName}' as no abundances were found.");
+                return;
+            }
 
             var ratioProperty =
                 EntityDataService.GetProperties<TargetProtein>().FirstOrDefault(p => CompatibilityHelper.HasGuid(p.PropertyDescription, ratioGuid));
 
-            DataDistributionMapValuesAccessorFactory
+            if (!DataDistributionMapValuesAccessorFactory
                 .TryCreate<TargetProtein, double>(
                     EntityDataService,
                     ratioProperty,
-                    out var ratioDataDistributionMapValuesAccessor);
+                    out var ratioDataDistributionMapValuesAccessor))
+            {
+                SendAndLogWarningMessage($"Skipping '{pValueDescription.DisplayName}' as no fold changes were found.");
+                return;
+            }
 
             var boxes = ratios
                 .Select(r => new DataDistributionBox(r.Position, r.QuanRatio.RatioName, string.Empty))

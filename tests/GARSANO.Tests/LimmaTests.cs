@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using ConsensusWorkflow;
 using GARSANO.LimmaNode.Utils;
 using Thermo.PD.EntityDataFramework;
 using Xunit;
@@ -11,20 +13,33 @@ namespace GARSANO.Tests
     /// </summary>
     public class LimmaTests
     {
-        [Fact]
-        public void AddsLimmaPValuesForEachRatio()
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void AddsLimmaPValuesForEachRatio(string culture)
         {
+            // A comma as the decimal separator must not reach R's input or the reading of its results.
+            var current = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
             // L1 rises eightfold in B, L3 fourfold in C, both below the box medians; the others stay flat.
-            var study = TestStudy.RunStudy(
-                "A1\tA\nA2\tA\nA3\tA\nB1\tB\nB2\tB\nB3\tB\nC1\tC\nC2\tC\nC3\tC",
-                "L1\tTrue\tHigh\tFalse\t100\t105\t98\t800\t810\t790\t100\t104\t99\n" +
-                "L2\tTrue\tHigh\tFalse\t2500\t2600\t2400\t2450\t2550\t2500\t2520\t2480\t2400\n" +
-                "L3\tTrue\tHigh\tFalse\t150\t155\t145\t152\t148\t150\t600\t590\t605\n" +
-                "L4\tTrue\tHigh\tFalse\t4000\t4200\t3900\t4100\t3960\t4040\t3980\t4020\t4120\n" +
-                "L5\tTrue\tHigh\tFalse\t3000\t2900\t3100\t3050\t2950\t3000\t3100\t2900\t3000\n" +
-                "L6\tTrue\tHigh\tFalse\t5000\t5100\t4900\t4950\t5050\t5000\t5025\t4975\t5000",
-                "B\tA\nC\tA",
-                "NormMethod=median intensity");
+            StudyReport study;
+            try
+            {
+                study = TestStudy.RunStudy(
+                    "A1\tA\nA2\tA\nA3\tA\nB1\tB\nB2\tB\nB3\tB\nC1\tC\nC2\tC\nC3\tC",
+                    "L1\tTrue\tHigh\tFalse\t100\t105\t98\t800\t810\t790\t100\t104\t99\n" +
+                    "L2\tTrue\tHigh\tFalse\t2500\t2600\t2400\t2450\t2550\t2500\t2520\t2480\t2400\n" +
+                    "L3\tTrue\tHigh\tFalse\t150\t155\t145\t152\t148\t150\t600\t590\t605\n" +
+                    "L4\tTrue\tHigh\tFalse\t4000\t4200\t3900\t4100\t3960\t4040\t3980\t4020\t4120\n" +
+                    "L5\tTrue\tHigh\tFalse\t3000\t2900\t3100\t3050\t2950\t3000\t3100\t2900\t3000\n" +
+                    "L6\tTrue\tHigh\tFalse\t5000\t5100\t4900\t4950\t5050\t5000\t5025\t4975\t5000",
+                    "B\tA\nC\tA",
+                    "NormMethod=median intensity");
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = current;
+            }
 
             foreach (var kind in new[] { "normalised", "imputed" })
             {

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -15,7 +17,9 @@ namespace GARSANO.LimmaNode.Utils
 
         public static void WriteTabSeparatedLine(this TextWriter writer, IEnumerable<object> values)
         {
-            var line = string.Join(TabSeparator, values);
+            // Numbers are written with the invariant culture, so R reads a dot as the decimal
+            // separator.
+            var line = string.Join(TabSeparator, values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture)));
             writer.WriteLine(line);
         }
 

@@ -4,9 +4,9 @@ namespace GARSANO.LimmaNode.Utils
     {
         public static string AsString(string text)
         {
-            // Wraps the text in double quotes for R source code. Quotes inside the text are left
-            // as they are.
-            return string.Format("\"{0}\"", text);
+            // Wraps the text in double quotes for R source code. Backslashes and quotes inside the
+            // text are escaped, so the literal holds the text as it is.
+            return string.Format("\"{0}\"", text.Replace("\\", "\\\\").Replace("\"", "\\\""));
         }
 
         public static string AsPath(string path)

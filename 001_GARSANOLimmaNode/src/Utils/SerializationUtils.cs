@@ -22,7 +22,7 @@ namespace GARSANO.LimmaNode.Utils
             // appended to.
             using (FileStream fileStream = File.Open(filename, FileMode.Create))
             {
-                serializer.Serialize(fileStream, data);
+                serializer.Serialize(fileStream, data, ns);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GARSANO.LimmaNode.Data;
@@ -48,8 +49,8 @@ namespace GARSANO.LimmaNode.Utils
                     var distribution = accessor.GetValue(protein) as DataDistributionValue;
                     var values = map0.Boxes.Select(b => map0.GetValue(distribution, b.Position));
                     // Missing values become empty fields so every row keeps one column per sample
-                    // box.
-                    Write(tw, new[] { id }.Concat(values.Select(v => v?.ToString() ?? string.Empty)));
+                    // box; numbers are written with a dot as the decimal separator.
+                    Write(tw, new[] { id }.Concat(values.Select(v => v?.ToString(CultureInfo.InvariantCulture) ?? string.Empty)));
                 }
             }
 
@@ -96,9 +97,9 @@ namespace GARSANO.LimmaNode.Utils
 
         private double? GetDouble(string text)
         {
-            // Unparseable or empty fields yield null instead of throwing; parsing uses the current
-            // culture.
-            if (double.TryParse(text, out var value))
+            // Unparseable or empty fields yield null instead of throwing; parsing uses the invariant
+            // culture, as R writes a dot as the decimal separator.
+            if (double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             {
                 return value;
             }
