@@ -331,9 +331,9 @@ namespace GARSANO.NormalisationPlus.Processing
         {
             int position = 1;
 
-            // Each level is labelled with its bound; the shared counter numbers levels from 1 in
-            // the order yielded.
-            DataDistributionLevel<double> CreateLevel(double maxValue, Color color) => new DataDistributionLevel<double>(position++, $">{maxValue}", string.Empty, string.Empty, color, maxValue);
+            // Each level holds the values up to its bound and is labelled "<=" with it; the shared
+            // counter numbers levels from 1 in the order yielded.
+            DataDistributionLevel<double> CreateLevel(double maxValue, Color color) => new DataDistributionLevel<double>(position++, $"<={maxValue}", string.Empty, string.Empty, color, maxValue);
 
             yield return CreateLevel(-10, Color.FromArgb(72, 72, 255));
             yield return CreateLevel(-8, Color.FromArgb(109, 109, 255));
