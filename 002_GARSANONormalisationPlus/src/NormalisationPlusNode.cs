@@ -220,11 +220,11 @@ namespace GARSANO.NormalisationPlus
             // nor ratios.
             if (columnContext != null)
             {
-                Log($"Found quantification property '{((PropertyAccessorBase)columnContext.Property).PropertyDescription.DisplayName}'");
+                Log($"Found quantification property '{columnContext.Property.PropertyDescription.DisplayName}'");
 
                 // New columns are placed five positions after the source quantification column, so
                 // the derived columns appear next to it in the grid.
-                var nextPosition = ((PropertyAccessorBase)columnContext.Property).GridDisplayOptions.VisiblePosition + 5;
+                var nextPosition = columnContext.Property.GridDisplayOptions.VisiblePosition + 5;
                 var columnContextFactory = new ColumnContextFactory<TargetProtein>(this.EntityDataService, this.ProcessingNodeID, nextPosition);
 
                 // Blank lines are dropped and surrounding whitespace is trimmed, so an empty text
@@ -242,7 +242,7 @@ namespace GARSANO.NormalisationPlus
                                   proteinFilter.ConsiderForValueAssignment,
                                   values => GetMax(values));
 
-                // Normalise ratios.
+                // Normalise abundances.
                 Log($"Using normalisation method '{NormMethod.Value}'.");
 
                 // Order matters here. Raw maxima are written first, then normalisation produces a
@@ -257,7 +257,7 @@ namespace GARSANO.NormalisationPlus
                                   proteinFilter.ConsiderForValueAssignment,
                                   values => GetMax(values));
 
-                // Imputate ratios.
+                // Impute missing abundances.
                 Log($"Using imputation method '{ImputationMethod.Value}'.");
 
                 Imputator imputator = new(columnContextFactory, proteinFilter, ImputationMethod.Value);
@@ -349,9 +349,9 @@ namespace GARSANO.NormalisationPlus
             // are still processed.
             if (columnContext != null)
             {
-                Log($"Found quantification property '{((PropertyAccessorBase)columnContext.Property).PropertyDescription.DisplayName}'");
+                Log($"Found quantification property '{columnContext.Property.PropertyDescription.DisplayName}'");
 
-                var nextPosition = ((PropertyAccessorBase)columnContext.Property).GridDisplayOptions.VisiblePosition + 5;
+                var nextPosition = columnContext.Property.GridDisplayOptions.VisiblePosition + 5;
                 var columnContextFactory = new ColumnContextFactory<TEntity>(this.EntityDataService, this.ProcessingNodeID, nextPosition);
 
                 // Process ratios.

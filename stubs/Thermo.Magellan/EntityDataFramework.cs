@@ -63,11 +63,11 @@ namespace Thermo.Magellan.EntityDataFramework
     /// <summary>
     /// A property of an entity type; it keeps the value of each entity.
     /// </summary>
-    public abstract class PropertyAccessorBase
+    public abstract class PropertyAccessor
     {
         private readonly Dictionary<object, object> values = new Dictionary<object, object>();
 
-        internal PropertyAccessorBase(PropertyDescription propertyDescription, string name)
+        internal PropertyAccessor(PropertyDescription propertyDescription, string name)
         {
             this.PropertyDescription = propertyDescription;
             this.Name = name;
@@ -91,13 +91,6 @@ namespace Thermo.Magellan.EntityDataFramework
         internal void SetValue(object entity, object value)
         {
             this.values[entity] = value;
-        }
-    }
-
-    public abstract class PropertyAccessor : PropertyAccessorBase
-    {
-        internal PropertyAccessor(PropertyDescription propertyDescription, string name) : base(propertyDescription, name)
-        {
         }
     }
 

@@ -18,7 +18,7 @@ namespace GARSANO.NormalisationPlus.Processing
         private readonly ColumnContextFactory<TargetProtein> factory;
         private readonly ColumnAggregator aggregator;
 
-        private readonly GARSANO.NormalisationPlus.Filters.ProteinFilter proteinFilter;
+        private readonly ProteinFilter proteinFilter;
         private readonly BoxFilter boxFilter;
         private readonly StudyDefinition studyDefinition;        
         private readonly GroupingAndQuantificationAnalysisDefinitionExtension groupingAndQuantificationAnalysisDefinitionExtension;

@@ -1,5 +1,6 @@
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.EntityDataFramework.ReportFile;
+using Thermo.Magellan.EntityDataFramework.Utilities;
 using GARSANO.NormalisationPlus.Model;
 using System;
 using System.Collections.Generic;
@@ -123,7 +124,7 @@ namespace GARSANO.NormalisationPlus.Utils
                 Service.RegisterProperty(creatorId, property);
             }
 
-            var sourceAccessor = new Thermo.Magellan.EntityDataFramework.Utilities.DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
+            var sourceAccessor = new DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
             var batch = new EntityPropertyValues<TEntity>(Service, new[] { property });
             foreach (TEntity item in reader.ReadAll<TEntity>())
             {
@@ -151,8 +152,8 @@ namespace GARSANO.NormalisationPlus.Utils
         public ColumnContext<TEntity> Transform(PropertyDescription propertyDescription, ColumnContext<TEntity> sourceContext, IEnumerable<TEntity> items, Func<double?, DataDistributionBox, double?> selector, Func<DataDistributionBox, bool> boxFilter = null)
         {
             ColumnContext<TEntity> garsanoContext = GetOrCreateColumnContext(propertyDescription, () => Clone(sourceContext.Map));
-            var sourceAccessor = new Thermo.Magellan.EntityDataFramework.Utilities.DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
-            var garsanoAccessor = new Thermo.Magellan.EntityDataFramework.Utilities.DataDistributionMapValuesAccessor<TEntity, double>(Service, garsanoContext.Property);
+            var sourceAccessor = new DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
+            var garsanoAccessor = new DataDistributionMapValuesAccessor<TEntity, double>(Service, garsanoContext.Property);
 
             // When boxFilter is given, boxes that fail it are never written and stay unset in the
             // new value.
@@ -189,8 +190,8 @@ namespace GARSANO.NormalisationPlus.Utils
         public ColumnContext<TEntity> Transform(PropertyDescription propertyDescription, ColumnContext<TEntity> sourceContext, IEnumerable<TEntity> items, Func<Dictionary<int, double?>, double?, DataDistributionBox, double?> selector, Func<DataDistributionBox, bool> boxFilter = null)
         {
             ColumnContext<TEntity> garsanoContext = GetOrCreateColumnContext(propertyDescription, () => Clone(sourceContext.Map));
-            var sourceAccessor = new Thermo.Magellan.EntityDataFramework.Utilities.DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
-            var garsanoAccessor = new Thermo.Magellan.EntityDataFramework.Utilities.DataDistributionMapValuesAccessor<TEntity, double>(Service, garsanoContext.Property);
+            var sourceAccessor = new DataDistributionMapValuesAccessor<TEntity, double>(Service, sourceContext.Property);
+            var garsanoAccessor = new DataDistributionMapValuesAccessor<TEntity, double>(Service, garsanoContext.Property);
 
             DataDistributionBox[] boxes = (boxFilter != null ? sourceContext.Map.Boxes.Where(boxFilter) : sourceContext.Map.Boxes).ToArray();
             var batch = new EntityPropertyValues<TEntity>(Service, new[] { garsanoAccessor.PropertyAccessor });
