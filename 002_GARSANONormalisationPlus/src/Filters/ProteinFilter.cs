@@ -28,24 +28,22 @@ namespace GARSANO.NormalisationPlus.Filters
 
         public ProteinFilter(IEntityDataService entityDataService, bool masterOnly, MatchConfidence minimumConfidence, IEnumerable<string> accessions, bool excludeContaminants)
         {
-            {
-                this.masterOnly = masterOnly;
-                // First() throws if the master-protein property is absent, so this filter needs a
-                // report that has it.
-                this.masterProperty = entityDataService.GetProperties<TargetProtein>("ResultItemDataPurpose/IsMasterProtein").First();
+            this.masterOnly = masterOnly;
+            // First() throws if the master-protein property is absent, so this filter needs a
+            // report that has it.
+            this.masterProperty = entityDataService.GetProperties<TargetProtein>("ResultItemDataPurpose/IsMasterProtein").First();
 
-                this.minimumConfidence = minimumConfidence;
-                // Confidence filtering is switched on only when the report carries a confidence
-                // property; without one every protein passes that check.
-                var confidenceAccessor = entityDataService.GetProperties<TargetProtein>("ResultItemDataPurpose/ProteinConfidence").FirstOrDefault();
-                if (confidenceAccessor != null)
-                {
-                    var map = entityDataService.ReportFile.DataDistributionMaps.First(m => m.Id == confidenceAccessor.SpecialValueTypeId) as DataDistributionMap<int>;
-                    // The trailing 1 picks one position in the confidence map; IsConfident
-                    // compares that single value.
-                    this.confidenceProperty = new DataDistributionMapPropertyAccessor<TargetProtein, int>(confidenceAccessor, map, 1);
-                    this.confidentOnly = true;
-                }
+            this.minimumConfidence = minimumConfidence;
+            // Confidence filtering is switched on only when the report carries a confidence
+            // property; without one every protein passes that check.
+            var confidenceAccessor = entityDataService.GetProperties<TargetProtein>("ResultItemDataPurpose/ProteinConfidence").FirstOrDefault();
+            if (confidenceAccessor != null)
+            {
+                var map = entityDataService.ReportFile.DataDistributionMaps.First(m => m.Id == confidenceAccessor.SpecialValueTypeId) as DataDistributionMap<int>;
+                // The trailing 1 picks one position in the confidence map; IsConfident
+                // compares that single value.
+                this.confidenceProperty = new DataDistributionMapPropertyAccessor<TargetProtein, int>(confidenceAccessor, map, 1);
+                this.confidentOnly = true;
             }
 
             this.accessionSet = new HashSet<string>(accessions);
@@ -88,11 +86,9 @@ namespace GARSANO.NormalisationPlus.Filters
         /// </summary>
         public bool ConsiderForImputation(TargetProtein protein)
         {
+            if (this.excludeContaminants && this.IsContaminant(protein))
             {
-                if (this.excludeContaminants && this.IsContaminant(protein))
-                {
-                    return false;
-                }
+                return false;
             }
             return this.ConsiderForValueAssignment(protein);
         }
