@@ -29,13 +29,13 @@ namespace GARSANO.LimmaNode.Utils
         {
             // Picks the distribution map whose Id matches the accessor's special value type,
             // giving the sample boxes in column order.
-            var map =
+            var maps =
                 from m in entityDataService.ReportFile.DataDistributionMaps
                 where m.Id == accessor.SpecialValueTypeId
                 select m;
-            var map0 = map.FirstOrDefault() as DataDistributionMap<double>;
+            var map = maps.FirstOrDefault() as DataDistributionMap<double>;
             var sampleHeaders =
-                map0.Boxes.ToDictionary(b => b.Name, b => $"Sample{b.Position}");
+                map.Boxes.ToDictionary(b => b.Name, b => $"Sample{b.Position}");
 
             using (var tw = new StreamWriter(fileName))
             {
@@ -47,7 +47,7 @@ namespace GARSANO.LimmaNode.Utils
                     // characters to parse the id back.
                     var id = $"{Prefix}{protein.UniqueSequenceID}";
                     var distribution = accessor.GetValue(protein) as DataDistributionValue;
-                    var values = map0.Boxes.Select(b => map0.GetValue(distribution, b.Position));
+                    var values = map.Boxes.Select(b => map.GetValue(distribution, b.Position));
                     // Missing values become empty fields so every row keeps one column per sample
                     // box; numbers are written with a dot as the decimal separator.
                     Write(tw, new[] { id }.Concat(values.Select(v => v?.ToString(CultureInfo.InvariantCulture) ?? string.Empty)));

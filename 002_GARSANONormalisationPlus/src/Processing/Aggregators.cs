@@ -8,7 +8,7 @@ namespace GARSANO.NormalisationPlus.Processing
     public delegate double ColumnAggregator(IEnumerable<double> values);
 
     /// <summary>
-    /// Combines matched nominator and denominator values into one ratio, or null when none results.
+    /// Combines matched numerator and denominator values into one ratio, or null when none results.
     /// </summary>
-    public delegate double? RatioAggregator(IEnumerable<double?> nominators, IEnumerable<double?> denominators);
+    public delegate double? RatioAggregator(IEnumerable<double?> numerators, IEnumerable<double?> denominators);
 }

@@ -22,14 +22,14 @@ namespace GARSANO.NormalisationPlus.Processing
     {
         private readonly ColumnContextFactory<TEntity> factory;
         private readonly QuanRatio[] ratios;
-        private readonly double filterFractions;
+        private readonly double filterFraction;
         private readonly Func<TEntity, bool> entityFilter;
 
-        public RatioProcessor(ColumnContextFactory<TEntity> factory, IEnumerable<QuanRatio> ratios, double filterFractions, Func<TEntity, bool> entityFilter = null)
+        public RatioProcessor(ColumnContextFactory<TEntity> factory, IEnumerable<QuanRatio> ratios, double filterFraction, Func<TEntity, bool> entityFilter = null)
         {
             this.factory = factory;
             this.ratios = ratios.ToArray();
-            this.filterFractions = filterFractions;
+            this.filterFraction = filterFraction;
             // A missing filter admits every entity, so filtered and unfiltered passes then cover
             // the same rows.
             this.entityFilter = entityFilter ?? ((e) => true);
@@ -56,7 +56,7 @@ namespace GARSANO.NormalisationPlus.Processing
                     // The fraction check reads the normalised column, so the imputed fold change
                     // is only filled where enough values were measured before imputation, yet it
                     // covers all entities rather than only filtered ones.
-                    var imputedFoldChanceRatioProperty = CreateRatio(PropertyDescriptions.FoldChangeImputed, imputedContext,
+                    var imputedFoldChangeRatioProperty = CreateRatio(PropertyDescriptions.FoldChangeImputed, imputedContext,
                         GetFoldChange, false, normalisedContext);
 
                     // Unlike the normalised log column, this pass takes every entity, matching the
@@ -65,7 +65,7 @@ namespace GARSANO.NormalisationPlus.Processing
 
                     var imputedLogged =
                     factory.Transform(PropertyDescriptions.FoldChangeImputedLog,
-                        imputedFoldChanceRatioProperty, allEntities, GetLog2);
+                        imputedFoldChangeRatioProperty, allEntities, GetLog2);
 
                     factory.Transform(PropertyDescriptions.MaxAbsLog2FoldChangeImputed,
                         imputedLogged, null, GetMaxAbs);
@@ -125,7 +125,7 @@ namespace GARSANO.NormalisationPlus.Processing
             var targetContext = factory.GetOrCreateColumnContext(propertyDescription,
                 () => GetRatioMap(propertyDescription, ratios));
 
-            var accessors = new EntityPropertyValues<TEntity>(factory.Service, new[] { targetContext.Property });
+            var batch = new EntityPropertyValues<TEntity>(factory.Service, new[] { targetContext.Property });
 
             foreach (var entity in factory.GetEntities(null))
             {
@@ -136,7 +136,7 @@ namespace GARSANO.NormalisationPlus.Processing
 
                 // Registered before the filter check, so a filtered-out entity still receives an
                 // empty value that overwrites any earlier one.
-                accessors.Add(entity, targetValue);
+                batch.Add(entity, targetValue);
 
                 if (isFiltered && !entityFilter(entity))
                 {
@@ -156,7 +156,7 @@ namespace GARSANO.NormalisationPlus.Processing
                 }
             }
 
-            factory.Service.UpdateItems(accessors);
+            factory.Service.UpdateItems(batch);
 
             return targetContext;
         }
@@ -183,7 +183,7 @@ namespace GARSANO.NormalisationPlus.Processing
             GetValues(ratio, valueMap, out var numerators, out var denominators);
             // Strictly greater: with a threshold of 0.5 and two replicates, one positive value
             // (0.5) fails on that side.
-            return GetFraction(numerators) > filterFractions || GetFraction(denominators) > filterFractions;
+            return GetFraction(numerators) > filterFraction || GetFraction(denominators) > filterFraction;
         }
 
         private double GetFraction(IEnumerable<double?> values)
