@@ -24,7 +24,7 @@ using System.Xml.Serialization;
 
 namespace GARSANO.LimmaNode
 {
-    [ProcessingNode("32945975-2D70-4AF5-B33F-8C9932D7A8C4",
+    [ProcessingNode(Guids.LIMMA_NODE,
         DisplayName = "limma",
         Description = "Ritchie, M.E., Phipson, B., Wu, D., Hu, Y., Law, C.W., Shi, W., and Smyth, G.K. (2015). limma powers differential expression analyses for RNA-sequencing and microarray studies. Nucleic Acids Research 43(7), e47.",
         Category = "Quantification",
@@ -48,10 +48,10 @@ namespace GARSANO.LimmaNode
         {
             base.OnNodeInitialized();
             
-            var ganda = ProcessingServices.CurrentWorkflow.GetWorkflow().AnalysisDefinition.AnalysisDefinitionExtensions.OfType<GroupingAndQuantificationAnalysisDefinitionExtension>().FirstOrDefault();
+            var analysisExtension = ProcessingServices.CurrentWorkflow.GetWorkflow().AnalysisDefinition.AnalysisDefinitionExtensions.OfType<GroupingAndQuantificationAnalysisDefinitionExtension>().FirstOrDefault();
             // A missing extension or ratio list gives an empty array, so later code can call Any()
             // without a null check.
-            QuanRatios = ganda?.QuanRatios?.ToArray() ?? new QuanRatio[0];
+            QuanRatios = analysisExtension?.QuanRatios?.ToArray() ?? new QuanRatio[0];
             if (!QuanRatios.Any())
             {
                 SendAndLogWarningMessage("No ratios defined.");
@@ -100,15 +100,15 @@ namespace GARSANO.LimmaNode
             // Each run reads its own area/ratio GUID pair and writes its own set of output
             // properties.
             ProcessLimma(
-                "0BFCD022-BD72-458C-A416-5A60A3F80717",
-                "A4954E89-D6BE-4E85-8459-847D23D47088",
+                PropertyGuids.NormalisedArea,
+                PropertyGuids.FoldChange,
                 PropertyDescriptions.PValueNormalised,
                 PropertyDescriptions.MinPValueNormalised,
                 PropertyDescriptions.PValueNormalisedAdjusted,
                 PropertyDescriptions.SignificanceNormalized);
             ProcessLimma(
-                "FB01A4D5-69A1-4A90-B6F4-32761017BD96",
-                "316C9A14-BA65-407F-B448-FB392E1E4DF8",
+                PropertyGuids.ImputedArea,
+                PropertyGuids.ImputedFoldChange,
                 PropertyDescriptions.PValueImputed,
                 PropertyDescriptions.MinPValueImputed,
                 PropertyDescriptions.PValueImputedAdjusted,
@@ -214,13 +214,13 @@ namespace GARSANO.LimmaNode
                 SendAndLogMessage($"Processing ratio '{ratio.QuanRatio.RatioName}'.", true);
 
                 // The input box is found by ratio name in the ratio distribution map. If no box
-                // has that name, areaBox is null and the next statement throws.
-                var areaBox = ratioDataDistributionMapValuesAccessor.DataDistributionMap.Boxes
+                // has that name, ratioBox is null and the next statement throws.
+                var ratioBox = ratioDataDistributionMapValuesAccessor.DataDistributionMap.Boxes
                     .FirstOrDefault(b => b.Name == ratio.QuanRatio.RatioName);
                 var ratioDataDistributionMapPropertyAccessor = new DataDistributionMapPropertyAccessor<TargetProtein, double>(
                     ratioDataDistributionMapValuesAccessor.PropertyAccessor, 
                     ratioDataDistributionMapValuesAccessor.DataDistributionMap,
-                    areaBox.Position);
+                    ratioBox.Position);
 
                 // The scratch files are named from the property name and the ratio name with '/'
                 // already replaced by '-', so a ratio name can be used in a file name. Example:
