@@ -37,8 +37,8 @@ namespace GARSANO.NormalisationPlus.Model
         {
             return entities.Select(e =>
             {
-                var b = this.Property.GetValue(e) as DataDistributionValue;
-                return this.Map.GetValue(b, box.Position) ?? 0;
+                var distribution = this.Property.GetValue(e) as DataDistributionValue;
+                return this.Map.GetValue(distribution, box.Position) ?? 0;
             });
         }
     }
